@@ -1,5 +1,6 @@
 using Garvaria.Core.DatabaseModels;
 using RalsaVex.CRMSync;
+using RalsaVex.Helper;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System;
@@ -49,7 +50,7 @@ namespace Cornerstone
                             var cornerstoneSection = _configuration?.GetSection("Cornerstone");
                             string csServer = cornerstoneSection?["Server"]; // IP address or hostname; not required for DSN
                             string csUid = cornerstoneSection?["UID"];
-                            string csPwd = cornerstoneSection?["PWD"];
+                            string csPwd = CredentialProtector.Decrypt(cornerstoneSection?["PWD"]);
 
                             // Build connection string
                             if (!string.IsNullOrEmpty(csServer) && Regex.IsMatch(csServer, @"^[\w\.-]+$"))
