@@ -1,7 +1,7 @@
 #!/bin/bash
 # Starts the stand-in broker (Debian's mosquitto) in the background with a self-signed certificate
-# for localhost in stubs/broker/run/localhost.crt. Start the service with SSL_CERT_FILE pointing at
-# that file so that it trusts the broker.
+# for localhost in stubs/broker/run/localhost.crt. run/trust.crt holds the system's certificates and
+# that one: start the service with SSL_CERT_FILE pointing at it so that it trusts the broker.
 set -e
 cd "$(dirname "$0")"
 mkdir -p run
@@ -11,6 +11,7 @@ if [ ! -f run/localhost.crt ]; then
         -keyout run/localhost.key -out run/localhost.crt 2>/dev/null
     chmod 644 run/localhost.key
 fi
+cat /etc/ssl/certs/ca-certificates.crt run/localhost.crt > run/trust.crt
 pkill -f "mosquitto -c $(pwd)/mosquitto.conf" && sleep 1
 nohup mosquitto -c "$(pwd)/mosquitto.conf" > run/mosquitto.log 2>&1 &
 for i in $(seq 1 50); do

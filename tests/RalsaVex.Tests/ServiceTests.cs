@@ -1,0 +1,140 @@
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace RalsaVex.Tests
+{
+    /// <summary>
+    /// The service as Program builds it, with its settings file in CommonApplicationData.
+    /// </summary>
+    public sealed class RunningService : IAsyncLifetime
+    {
+        public const string ClientId = "host-test";
+        public const int CallerIdPort = 35201;
+        internal static readonly string SettingsFile = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Garvaria", "RalsaVex", "Config", "appsettings.json");
+        internal BrokerWatch Watch;
+        internal readonly ListLogger Log = new();
+        private IHost _host;
+
+        internal static async Task<IHost> StartHost(ListLogger log)
+        {
+            var host = Program.CreateHostBuilder(Array.Empty<string>()).ConfigureLogging(l => l.AddProvider(log)).Build();
+            await host.StartAsync();
+            return host;
+        }
+
+        public async Task InitializeAsync()
+        {
+            Watch = await BrokerWatch.StartAsync("lookupservice/#");
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
+            File.WriteAllText(SettingsFile, $$"""
+                {
+                  "ConnectionSecret": { "Key": "{{Settings.Secret(ClientId)}}" },
+                  "CRMSettings": { "CRM": "AVIMark", "AVIMark": { "Path": "{{Path.Combine(AppContext.BaseDirectory, "data", "avimark")}}" } },
+                  "PhoneSettings": { "PhoneSystem": "CallerIDBox", "CallerIDBox": { "ListeningIP": "127.0.0.1", "ListeningPort": "{{CallerIdPort}}" } }
+                }
+                """);
+            _host = await StartHost(Log);
+            // The start-up sync arrives once the broker client and the caller-ID listener run.
+            await Watch.WaitAsync("lookupservice/clients/bulkadd", "ClientId", ClientId, 2);
+        }
+
+        public async Task DisposeAsync()
+        {
+            await _host.StopAsync();
+            File.Delete(SettingsFile);
+            await Watch.DisposeAsync();
+        }
+    }
+
+    [Collection("service")]
+    public class ServiceTests : IClassFixture<RunningService>
+    {
+        private const string BulkAdd = "lookupservice/clients/bulkadd";
+        private readonly RunningService _service;
+
+        public ServiceTests(RunningService service)
+        {
+            _service = service;
+        }
+
+        [Fact]
+        public async Task AvimarkClientsArriveAtStartAndOnEachQueueSyncMessage()
+        {
+            var atStart = await _service.Watch.WaitAsync(BulkAdd, "ClientId", RunningService.ClientId, 2);
+            Assert.Equal(new[] { 250, 50 }, atStart.Select(m => m.GetProperty("Data").GetArrayLength()));
+            var first = atStart[0].GetProperty("Data")[0];
+            Assert.Equal("1 MARY JONES 1 7702630001 7702639001 4045550001 6785550001", string.Join(" ",
+                new[] { "ClientId", "FirstName", "LastName", "Phone", "WorkPhone", "CellPhone", "SpouseCell" }
+                    .Select(name => first.GetProperty(name).GetString())));
+
+            await _service.Watch.PublishAsync($"/{RunningService.ClientId}/front/service/queuesync", "");
+            var afterRequest = await _service.Watch.WaitAsync(BulkAdd, "ClientId", RunningService.ClientId, 4);
+            Assert.Equal(4, afterRequest.Count);
+            Assert.Equal(Enumerable.Range(1, 300).Select(i => i.ToString()).Order(), Settings.Ids(afterRequest.Skip(2).ToList()));
+        }
+
+        [Fact]
+        public async Task CallerIdDatagramArrivesOnceAsACall()
+        {
+            var datagram = Encoding.ASCII.GetBytes("^^<U>\x01\x02\x03\x04\x05\x06<S>\x10\x11\x12\x13\x14\x15$01 I S 0000 G A1 12/18 09:32 AM 770-263-7111 JOHN SMITH     ");
+            using var udp = new UdpClient();
+            udp.Send(datagram, datagram.Length, "127.0.0.1", RunningService.CallerIdPort);
+            var calls = await _service.Watch.WaitAsync("lookupservice/calls/incoming", "ClientID", RunningService.ClientId, 1);
+            Assert.Equal("JOHN SMITH 770-263-7111 1", string.Join(" ",
+                new[] { "CallerID", "Number", "Line" }.Select(name => calls.Single().GetProperty(name).GetString())));
+
+            udp.Send(datagram, datagram.Length, "127.0.0.1", RunningService.CallerIdPort);
+            var detail = Encoding.ASCII.GetBytes("^^<U>\x01\x02\x03\x04\x05\x06<S>\x10\x11\x12\x13\x14\x15$01 R");
+            udp.Send(detail, detail.Length, "127.0.0.1", RunningService.CallerIdPort);
+            await Task.Delay(3000);
+            Assert.Single(_service.Watch.Received("lookupservice/calls/incoming", "ClientID", RunningService.ClientId));
+            Assert.True(_service.Log.Has("Not a call record"));
+        }
+    }
+
+    [Collection("service")]
+    public class WaitingServiceTests
+    {
+        [Fact]
+        public async Task WithoutTheSettingsFileTheServiceWaitsForIt()
+        {
+            File.Delete(RunningService.SettingsFile);
+            var log = new ListLogger();
+            var host = await RunningService.StartHost(log);
+            for (var i = 0; i < 50 && !log.Has("Configuration file not found"); i++)
+            {
+                await Task.Delay(100);
+            }
+            await host.StopAsync();
+            Assert.True(log.Has($"Configuration file not found at {RunningService.SettingsFile}"));
+        }
+    }
+
+    public class BrokerClientTests
+    {
+        [Fact]
+        public async Task StatusIsPublishedEveryMinuteOverWebSockets()
+        {
+            await using var watch = await BrokerWatch.StartAsync("RalsaVex/Status");
+            Settings.ConnectedClient(Settings.WithSecret("status-test", broker: "wss://localhost:8884"));
+            var status = await watch.WaitAsync("RalsaVex/Status", "serverId", "status-test", 1, 75);
+            Assert.Equal(Environment.MachineName, status.Single().GetProperty("serverName").GetString());
+        }
+
+        [Fact]
+        public async Task BulkUploadIsSplitIntoMessagesOf250()
+        {
+            await using var watch = await BrokerWatch.StartAsync("lookupservice/clients/bulkadd");
+            var client = Settings.ConnectedClient(Settings.WithSecret("chunk-test"));
+            var clients = Enumerable.Range(0, 500).Select(i => new Garvaria.Core.DatabaseModels.PhoneClient { ClientId = i.ToString("D3") }).ToList();
+            await client.SendBulkClientUpload(new Garvaria.Core.RequestData { ClientId = "chunk-test", Data = clients });
+            var messages = await watch.WaitAsync("lookupservice/clients/bulkadd", "ClientId", "chunk-test", 3, 10);
+            Assert.Equal(new[] { 250, 250 }, messages.Select(m => m.GetProperty("Data").GetArrayLength()));
+            Assert.Equal("249", messages[0].GetProperty("Data")[249].GetProperty("ClientId").GetString());
+        }
+    }
+}
