@@ -92,7 +92,7 @@ public class frmServiceConfigurator : Form
 
     private void comboCRM_SelectionChangeCommitted(object sender, EventArgs e)
     {
-        if (Enum.TryParse(typeof(CRM), (sender as ComboBox)?.SelectedItem.ToString(), true, out object? enumResult))
+        if (Enum.TryParse((sender as ComboBox)?.SelectedItem.ToString(), true, out CRM enumResult))
         {
             CRM crm = (CRM)enumResult;
             switch (crm)
@@ -173,7 +173,7 @@ public class frmServiceConfigurator : Form
 
     private void comboPhoneSystems_SelectionChangeCommitted(object sender, EventArgs e)
     {
-        if (Enum.TryParse(typeof(PhoneSystem), (sender as ComboBox)?.SelectedItem.ToString(), true, out object? enumResult))
+        if (Enum.TryParse((sender as ComboBox)?.SelectedItem.ToString(), true, out PhoneSystem enumResult))
         {
             PhoneSystem phoneSystem = (PhoneSystem)enumResult;
             switch (phoneSystem)

@@ -1,7 +1,7 @@
 /*
  * Helpers for the connection settings. DecodeConnectionSecret turns the ConnectionSecret key,
- * Base64 text holding JSON, into a ClientSecretDecoded. CredentialProtector reverses Windows DPAPI
- * protection done under the machine scope.
+ * Base64 text holding JSON, into a ClientSecretDecoded. CredentialProtector applies and reverses
+ * Windows DPAPI protection under the machine scope.
  */
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -62,6 +62,23 @@ namespace RalsaVex.Helper
 
     public static class CredentialProtector
     {
+        /// <summary>
+        /// Null or empty input is returned unchanged. Otherwise the UTF-8 bytes are protected with
+        /// LocalMachine scope and returned as Base64, the form Decrypt reads.
+        /// </summary>
+        public static string Encrypt(string plainText)
+        {
+            if (string.IsNullOrEmpty(plainText))
+                return plainText;
+
+            byte[] encryptedData = ProtectedData.Protect(
+                Encoding.UTF8.GetBytes(plainText),
+                null,
+                DataProtectionScope.LocalMachine);
+
+            return Convert.ToBase64String(encryptedData);
+        }
+
         /// <summary>
         /// Null or empty input is returned unchanged. Otherwise the Base64 bytes are unprotected
         /// with LocalMachine scope, so the data decrypts under any account on the machine that

@@ -1,0 +1,10 @@
+namespace quaneTia;
+
+static class Program
+{
+    [STAThread]
+    static void Main()
+    {
+        Application.Run(new frmServiceConfigurator());
+    }
+}
