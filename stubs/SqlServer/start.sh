@@ -9,7 +9,7 @@ rm -f run/ImpromedDB.db
 python3 -c 'import sqlite3, sys; sqlite3.connect(sys.argv[1]).executescript(open(sys.argv[2]).read())' \
     run/ImpromedDB.db sample/ImpromedDB.sql
 dotnet build -v q --nologo > run/build.log || { cat run/build.log; exit 1; }
-pkill -f "SqlServer.dll $(pwd)/run" && sleep 1
+pkill -f "SqlServer.dll .*stubs/SqlServer/run" && sleep 1
 nohup dotnet bin/Debug/net10.0/SqlServer.dll "$(pwd)/run" "$PORT" > run/server.log 2>&1 &
 for i in $(seq 1 50); do
     if (exec 3<>/dev/tcp/127.0.0.1/$PORT) 2>/dev/null; then

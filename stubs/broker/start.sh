@@ -12,7 +12,7 @@ if [ ! -f run/localhost.crt ]; then
     chmod 644 run/localhost.key
 fi
 cat /etc/ssl/certs/ca-certificates.crt run/localhost.crt > run/trust.crt
-pkill -f "mosquitto -c $(pwd)/mosquitto.conf" && sleep 1
+pkill -f "mosquitto -c .*stubs/broker/mosquitto.conf" && sleep 1
 nohup mosquitto -c "$(pwd)/mosquitto.conf" > run/mosquitto.log 2>&1 &
 for i in $(seq 1 50); do
     if mosquitto_sub -h localhost -p 8883 --cafile run/localhost.crt -t probe -E -W 1 2>/dev/null; then

@@ -59,13 +59,13 @@ namespace RalsaVex
                  "Config",
                  "appsettings.json"
              );
-            // Polls until the file exists, waiting 600000 ms between checks. If the host cancels
+            // Polls until the file exists, waiting 60000 ms between checks. If the host cancels
             // during a wait, Task.Delay throws, so shutdown here never reaches the initialisation
             // below.
             while (!File.Exists(configPath) && !stoppingToken.IsCancellationRequested)
             {
                 _logger.LogWarning("Configuration file not found at {Path}. Retrying in 1 minute...", configPath);
-                await Task.Delay(600000, stoppingToken);
+                await Task.Delay(60000, stoppingToken);
             }
 
             _logger.LogInformation("Configuration file found. Initializing services…");
