@@ -64,7 +64,8 @@ namespace SqlServer
                             }
                             break;
                         case SqlBatch:
-                            RunBatch(Encoding.Unicode.GetString(data, BitConverter.ToInt32(data, 0), data.Length - BitConverter.ToInt32(data, 0)));
+                            var headersLength = BitConverter.ToInt32(data, 0);
+                            RunBatch(Encoding.Unicode.GetString(data, headersLength, data.Length - headersLength));
                             break;
                         case Attention:
                             Send(Done(0x0020, 0));

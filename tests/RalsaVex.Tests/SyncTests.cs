@@ -25,8 +25,9 @@ namespace RalsaVex.Tests
 
         private static List<PhoneClient> RunSync(string crmSettings, ListLogger log)
         {
-            var client = new SyncClientFactory().Create(Settings.Configuration(crmSettings)["CRM"], log);
-            client.SetupConfiguration(Settings.Configuration(crmSettings));
+            var configuration = Settings.Configuration(crmSettings);
+            var client = new SyncClientFactory().Create(configuration["CRM"], log);
+            client.SetupConfiguration(configuration);
             return client.RunSync().OrderBy(c => c.ClientId).ToList();
         }
 
