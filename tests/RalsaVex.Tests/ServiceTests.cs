@@ -86,6 +86,7 @@ namespace RalsaVex.Tests
             var calls = await _service.Watch.WaitAsync("lookupservice/calls/incoming", "ClientID", RunningService.ClientId, 1);
             Assert.Equal("JOHN SMITH 770-263-7111 1", string.Join(" ",
                 new[] { "CallerID", "Number", "Line" }.Select(name => calls.Single().GetProperty(name).GetString())));
+            Assert.NotEqual(Guid.Empty, calls.Single().GetProperty("Guid").GetGuid());
 
             udp.Send(datagram, datagram.Length, "127.0.0.1", RunningService.CallerIdPort);
             var detail = Encoding.ASCII.GetBytes("^^<U>\x01\x02\x03\x04\x05\x06<S>\x10\x11\x12\x13\x14\x15$01 R");
@@ -100,17 +101,41 @@ namespace RalsaVex.Tests
     public class WaitingServiceTests
     {
         [Fact]
-        public async Task WithoutTheSettingsFileTheServiceWaitsForIt()
+        public async Task WithoutTheSettingsFileTheServiceWaitsForItAndThenUsesIt()
         {
-            File.Delete(RunningService.SettingsFile);
+            // The service starts with its data folder, as Program.Main makes it, but no Config folder.
+            var folder = Path.GetDirectoryName(RunningService.SettingsFile);
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(folder));
+            await using var watch = await BrokerWatch.StartAsync("lookupservice/clients/bulkadd");
             var log = new ListLogger();
             var host = await RunningService.StartHost(log);
             for (var i = 0; i < 50 && !log.Has("Configuration file not found"); i++)
             {
                 await Task.Delay(100);
             }
+
+            // The configurator makes the folder when it opens and writes the file on Save.
+            Directory.CreateDirectory(folder);
+            await Task.Delay(1000);
+            File.WriteAllText(RunningService.SettingsFile, $$"""
+                {
+                  "ConnectionSecret": { "Key": "{{Settings.Secret("late-test")}}" },
+                  "CRMSettings": { "CRM": "AVIMark", "AVIMark": { "Path": "{{Path.Combine(AppContext.BaseDirectory, "data", "avimark")}}" } },
+                  "PhoneSettings": { "PhoneSystem": "None" }
+                }
+                """);
+            // The worker looks for the file again a minute after its first check.
+            await watch.WaitAsync("lookupservice/clients/bulkadd", "ClientId", "late-test", 2, 90);
+            await watch.PublishAsync("/late-test/front/service/queuesync", "");
+            var messages = await watch.WaitAsync("lookupservice/clients/bulkadd", "ClientId", "late-test", 4);
             await host.StopAsync();
+            File.Delete(RunningService.SettingsFile);
             Assert.True(log.Has($"Configuration file not found at {RunningService.SettingsFile}"));
+            Assert.Equal(4, messages.Count);
         }
     }
 

@@ -1,8 +1,8 @@
 /*
  * Wraps an MQTTnet managed client that carries all broker traffic for the service. The constructor
  * decodes the ConnectionSecret key to learn the client and location identifiers and starts a
- * one-minute status heartbeat; Connect decodes the key again to build connection options and start
- * the managed client. Once the broker accepts the connection, the connected handler subscribes to
+ * one-minute status heartbeat; Connect decodes the key again to take those identifiers anew (the
+ * settings file may have appeared since), build connection options and start the managed client. Once the broker accepts the connection, the connected handler subscribes to
  * this client's queuesync topic, and any message on that topic queues a Sync command for Worker.
  * Client uploads, bulk uploads and call notifications are all enqueued on the managed client,
  * which delivers them while connected and drops the oldest pending message on overflow.
@@ -173,10 +173,6 @@ namespace RalsaVex.MQTT
             }
             var processIdentifier = System.Diagnostics.Process.GetCurrentProcess().SessionId;
             var machineName = Environment.MachineName;
-            // Combines the decoded ClientId, machine name, user name and the Windows session
-            // number of this process, e.g. RalsaVex_<ClientId>_<machine>_<user>_0 for a process in
-            // session 0.
-            var MqttClientId = $"RalsaVex_{this.ClientId}_{machineName}_{Environment.UserName}_{processIdentifier}";
             var connSecretSection = _configuration.GetSection("ConnectionSecret");
             var connectionSecret = connSecretSection["Key"];
 
@@ -185,6 +181,14 @@ namespace RalsaVex.MQTT
                 ClientSecretDecoded connectionDetails = ClientSecretHelper.DecodeConnectionSecret(connectionSecret, _logger);
                 if (connectionDetails != null)
                 {
+                    // The settings file may have appeared after the constructor ran, so the ids
+                    // are taken again from the secret read here.
+                    mqttLocation = connectionDetails.LocationId;
+                    this.ClientId = connectionDetails.ClientId;
+                    // Combines the decoded ClientId, machine name, user name and the Windows session
+                    // number of this process, e.g. RalsaVex_<ClientId>_<machine>_<user>_0 for a process in
+                    // session 0.
+                    var MqttClientId = $"RalsaVex_{this.ClientId}_{machineName}_{Environment.UserName}_{processIdentifier}";
                     var options = createClientOptions(MqttClientId, connectionDetails.Broker, connectionDetails.UserName, connectionDetails.Password);
                     await _ManagedMqttClient.StartAsync(options);
                 }
@@ -231,7 +235,7 @@ namespace RalsaVex.MQTT
             {
                 _startTime = time,
                 _endTime = DateTime.UtcNow,
-                Guid = new Guid(),
+                Guid = Guid.NewGuid(),
                 CallerID = name,
                 ClientID = clientID,
                 Line = line,
