@@ -26,17 +26,25 @@ namespace RalsaVex.Tests
             return host;
         }
 
-        public async Task InitializeAsync()
+        /// <summary>
+        /// Writes the service's settings file for the sample AVIMark files.
+        /// </summary>
+        internal static void WriteSettings(string clientId, string phoneSettings)
         {
-            Watch = await BrokerWatch.StartAsync("lookupservice/#");
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
             File.WriteAllText(SettingsFile, $$"""
                 {
-                  "ConnectionSecret": { "Key": "{{Settings.Secret(ClientId)}}" },
+                  "ConnectionSecret": { "Key": "{{Settings.Secret(clientId)}}" },
                   "CRMSettings": { "CRM": "AVIMark", "AVIMark": { "Path": "{{Path.Combine(AppContext.BaseDirectory, "data", "avimark")}}" } },
-                  "PhoneSettings": { "PhoneSystem": "CallerIDBox", "CallerIDBox": { "ListeningIP": "127.0.0.1", "ListeningPort": "{{CallerIdPort}}" } }
+                  "PhoneSettings": {{phoneSettings}}
                 }
                 """);
+        }
+
+        public async Task InitializeAsync()
+        {
+            Watch = await BrokerWatch.StartAsync("lookupservice/#");
+            WriteSettings(ClientId, $$"""{ "PhoneSystem": "CallerIDBox", "CallerIDBox": { "ListeningIP": "127.0.0.1", "ListeningPort": "{{CallerIdPort}}" } }""");
             _host = await StartHost(Log);
             // The start-up sync arrives once the broker client and the caller-ID listener run.
             await Watch.WaitAsync("lookupservice/clients/bulkadd", "ClientId", ClientId, 2);
@@ -121,13 +129,7 @@ namespace RalsaVex.Tests
             // The configurator makes the folder when it opens and writes the file on Save.
             Directory.CreateDirectory(folder);
             await Task.Delay(1000);
-            File.WriteAllText(RunningService.SettingsFile, $$"""
-                {
-                  "ConnectionSecret": { "Key": "{{Settings.Secret("late-test")}}" },
-                  "CRMSettings": { "CRM": "AVIMark", "AVIMark": { "Path": "{{Path.Combine(AppContext.BaseDirectory, "data", "avimark")}}" } },
-                  "PhoneSettings": { "PhoneSystem": "None" }
-                }
-                """);
+            RunningService.WriteSettings("late-test", """{ "PhoneSystem": "None" }""");
             // The worker looks for the file again a minute after its first check.
             await watch.WaitAsync("lookupservice/clients/bulkadd", "ClientId", "late-test", 2, 90);
             await watch.PublishAsync("/late-test/front/service/queuesync", "");
