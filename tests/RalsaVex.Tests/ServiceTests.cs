@@ -118,7 +118,7 @@ namespace RalsaVex.Tests
                 Directory.Delete(folder, true);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(folder));
-            await using var watch = await BrokerWatch.StartAsync("lookupservice/clients/bulkadd");
+            await using var watch = await BrokerWatch.StartAsync("lookupservice/#");
             var log = new ListLogger();
             var host = await RunningService.StartHost(log);
             for (var i = 0; i < 50 && !log.Has("Configuration file not found"); i++)
@@ -129,15 +129,20 @@ namespace RalsaVex.Tests
             // The configurator makes the folder when it opens and writes the file on Save.
             Directory.CreateDirectory(folder);
             await Task.Delay(1000);
-            RunningService.WriteSettings("late-test", """{ "PhoneSystem": "None" }""");
+            RunningService.WriteSettings("late-test", """{ "PhoneSystem": "CallerIDBox", "CallerIDBox": { "ListeningIP": "127.0.0.1", "ListeningPort": "35301" } }""");
             // The worker looks for the file again a minute after its first check.
             await watch.WaitAsync("lookupservice/clients/bulkadd", "ClientId", "late-test", 2, 90);
             await watch.PublishAsync("/late-test/front/service/queuesync", "");
             var messages = await watch.WaitAsync("lookupservice/clients/bulkadd", "ClientId", "late-test", 4);
+            var datagram = Encoding.ASCII.GetBytes("^^<U>\x01\x02\x03\x04\x05\x06<S>\x10\x11\x12\x13\x14\x15$01 I S 0000 G A1 12/18 09:40 AM 770-263-7222 ANN LEE        ");
+            using var udp = new UdpClient();
+            udp.Send(datagram, datagram.Length, "127.0.0.1", 35301);
+            var calls = await watch.WaitAsync("lookupservice/calls/incoming", "ClientID", "late-test", 1, 10);
             await host.StopAsync();
             File.Delete(RunningService.SettingsFile);
             Assert.True(log.Has($"Configuration file not found at {RunningService.SettingsFile}"));
             Assert.Equal(4, messages.Count);
+            Assert.Equal("770-263-7222", calls.Single().GetProperty("Number").GetString());
         }
     }
 

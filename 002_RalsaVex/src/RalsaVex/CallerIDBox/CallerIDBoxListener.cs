@@ -1,6 +1,7 @@
 /*
  * Receives caller-ID notifications as UDP datagrams and forwards each new one to the broker as an
- * incoming-call message. Start stores the shared broker client, decodes the client id, connects,
+ * incoming-call message. Start stores the shared broker client, reads the listening address and
+ * port, decodes the client id, connects,
  * and launches a background thread that blocks on the socket. Each datagram longer than four bytes
  * is checked against previousReceptions, which maps message text to an age counter that a
  * one-second timer raises and prunes. Text already in the map is not forwarded again; new text is
@@ -52,10 +53,6 @@ namespace RalsaVex.CallerIDBox
         public CallerIDBoxListener(IConfiguration configuration)
         {
             _configuration = configuration;
-            // Missing values are filled in later by initialize, with port 3520 and address
-            // 0.0.0.0.
-            ListeningAddress = _configuration.GetSection("PhoneSettings").GetSection("CallerIDBox")["ListeningIP"];
-            ListeningPort = _configuration.GetSection("PhoneSettings").GetSection("CallerIDBox")["ListeningPort"];
         }
 
         /// <summary>
@@ -69,6 +66,10 @@ namespace RalsaVex.CallerIDBox
             {
                 _mqttClient = mqttClient;
                 SetupLogger(logger);
+                // Read here, as the settings file stands when Start runs; missing values are filled
+                // in later by initialize, with port 3520 and address 0.0.0.0.
+                ListeningAddress = _configuration.GetSection("PhoneSettings").GetSection("CallerIDBox")["ListeningIP"];
+                ListeningPort = _configuration.GetSection("PhoneSettings").GetSection("CallerIDBox")["ListeningPort"];
                 var connSecretSection = _configuration.GetSection("ConnectionSecret");
                 var connectionSecret = connSecretSection["Key"];
 
