@@ -2,7 +2,8 @@
  * Wraps an MQTTnet managed client that carries all broker traffic for the service. The constructor
  * decodes the ConnectionSecret key to learn the client and location identifiers and starts a
  * one-minute status heartbeat; Connect decodes the key again to take those identifiers anew (the
- * settings file may have appeared since), build connection options and start the managed client. Once the broker accepts the connection, the connected handler subscribes to
+ * settings file may have appeared since), build connection options and start the managed client.
+ * Once the broker accepts the connection, the connected handler subscribes to
  * this client's queuesync topic, and any message on that topic queues a Sync command for Worker.
  * Client uploads, bulk uploads and call notifications are all enqueued on the managed client,
  * which delivers them while connected and drops the oldest pending message on overflow.
