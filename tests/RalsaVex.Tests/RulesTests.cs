@@ -61,6 +61,9 @@ namespace RalsaVex.Tests
             sync.SetupConfiguration(Settings.Configuration($$$"""{"AVIMark":{"Path":"{{{folder}}}"}}"""));
             var read = sync.RunSync();
             Assert.Equal("1 ANN  123|2   ", string.Join("|", read.Select(c => $"{c.ClientId} {c.FirstName} {c.CellPhone} {c.SpouseCell}")));
+            // The sync has closed the data files, so the practice software can open them alone.
+            File.Open(Path.Combine(folder, "CLIENT.V2$"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            File.Open(Path.Combine(folder, "PHRASE.V2$"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
             File.Delete(Path.Combine(folder, "PHRASE.V2$"));
             Assert.Empty(sync.RunSync());

@@ -103,6 +103,16 @@ namespace RalsaVex.Tests
             Assert.Single(_service.Watch.Received("lookupservice/calls/incoming", "ClientID", RunningService.ClientId));
             Assert.True(_service.Log.Has("Not a call record"));
         }
+
+        [Fact]
+        public async Task CallerIdListenerLogsAnAddressThatIsNoIpOnceAndStops()
+        {
+            var configuration = Settings.Configuration($$"""{"ConnectionSecret":{"Key":"{{Settings.Secret("noip-test")}}"},"PhoneSettings":{"CallerIDBox":{"ListeningIP":"callerid-box","ListeningPort":"35401"} } }""");
+            var log = new ListLogger();
+            new CallerIDBox.CallerIDBoxListener(configuration).Start(log, new MQTT.MQTTClient(new ListLogger(), configuration));
+            await Task.Delay(2000);
+            Assert.Single(log.Lines, line => line.Contains("An invalid IP address was specified"));
+        }
     }
 
     [Collection("service")]

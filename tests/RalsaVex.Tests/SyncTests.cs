@@ -23,11 +23,15 @@ namespace RalsaVex.Tests
             return Settings.Ids(await watch.WaitAsync(BulkAdd, "ClientId", clientId, 1));
         }
 
+        /// <summary>
+        /// Syncs twice with one client, as a second pass must give the records of the first again.
+        /// </summary>
         private static List<PhoneClient> RunSync(string crmSettings, ListLogger log)
         {
             var configuration = Settings.Configuration(crmSettings);
             var client = new SyncClientFactory().Create(configuration["CRM"], log);
             client.SetupConfiguration(configuration);
+            client.RunSync();
             return client.RunSync().OrderBy(c => c.ClientId).ToList();
         }
 

@@ -59,10 +59,8 @@ namespace AVIMark
             {
                 EnsureNetworkAccess(path);
 
-                FileStream? fs = null;
-                FileStream? ps = null;
-                fs = new FileStream(Path.Combine(path, "CLIENT.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                ps = new FileStream(Path.Combine(path, "PHRASE.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using FileStream fs = new FileStream(Path.Combine(path, "CLIENT.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                using FileStream ps = new FileStream(Path.Combine(path, "PHRASE.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 var size = Marshal.SizeOf(typeof(AVIMark.Layouts.ClientV2));
                 var buffer = new byte[500];
                 while (fs.Position < fs.Length)

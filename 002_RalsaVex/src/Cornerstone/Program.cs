@@ -38,6 +38,7 @@ namespace Cornerstone
         {
             try
             {
+                clients = new List<PhoneClient>();
                 DataTable dataTable = new DataTable();
 
                 try

@@ -51,6 +51,7 @@ namespace Impromed
         {
             try
             {
+                clientlist = new List<PhoneClient>();
                 impromedColumnMappings = CreateColumnMapping();
                 string column = "";
                 foreach (var item in impromedColumnMappings)
@@ -133,7 +134,7 @@ namespace Impromed
 
                         while (dr.Read())
                         {
-                            Mapping.Add(new Tuple<string, string, string>(dr.GetString(FIELD_NAME_Index), dr.GetString(USER_DEFINED_FIELD_NAME_Index), ""));
+                            Mapping.Add(new Tuple<string, string, string>(dr.GetString(FIELD_NAME_Index), dr.IsDBNull(USER_DEFINED_FIELD_NAME_Index) ? "" : dr.GetString(USER_DEFINED_FIELD_NAME_Index), ""));
                         }
                     }
                 }
@@ -193,7 +194,7 @@ namespace Impromed
                     {
                         try
                         {
-                            phone = phone.Substring(0, phone.IndexOf("ext"));
+                            phone = phone.Substring(0, phone.ToLower().IndexOf("ext"));
                         }
                         catch (Exception e)
                         {

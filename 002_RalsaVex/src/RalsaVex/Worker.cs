@@ -11,6 +11,7 @@ using RalsaVex.CallerIDBox;
 using RalsaVex.CRMSync;
 using RalsaVex.MQTT;
 using FluentScheduler;
+using System.Collections.Concurrent;
 using Microsoft.Extensions.Configuration;
 using Serilog;
 
@@ -30,7 +31,7 @@ namespace RalsaVex
         /// Filled by HourlyTimerCallback and by the broker client's message handler; only
         /// ExecuteAsync removes items.
         /// </summary>
-        internal static Queue<QueueCommands> commandsQueue = new Queue<QueueCommands>();
+        internal static ConcurrentQueue<QueueCommands> commandsQueue = new ConcurrentQueue<QueueCommands>();
         private CRMSync.CRMSync sync;
         /// <summary>
         /// Minutes between scheduled syncs; zero or less skips adding the scheduled job in
@@ -84,9 +85,9 @@ namespace RalsaVex
             // delays every later command.
             while (!stoppingToken.IsCancellationRequested)
             {
-                if (commandsQueue.Count > 0)
+                if (commandsQueue.TryDequeue(out var command))
                 {
-                    ProcessCommand(commandsQueue.Dequeue());
+                    ProcessCommand(command);
                 }
                 else
                 {

@@ -1,6 +1,7 @@
 -- Sample Impromed database for the SQL Server stand-in. FIELD_DEFINITIONS names the phone columns
 -- of CLIENTS so that every branch of the sync's mapping is taken: home, spouse, work, cell, fax,
--- five others for USERDEF1 to USERDEF5 and one more that no field is left for.
+-- five others for USERDEF1 to USERDEF5 (one with no user-defined name) and one more that no field
+-- is left for.
 CREATE TABLE FIELD_DEFINITIONS (TABLE_NAME TEXT, FIELD_NAME TEXT, USER_DEFINED_FIELD_NAME TEXT);
 INSERT INTO FIELD_DEFINITIONS VALUES
     ('CLIENTS', 'HOME_PHONE', 'Home phone'),
@@ -13,7 +14,7 @@ INSERT INTO FIELD_DEFINITIONS VALUES
     ('CLIENTS', 'PHONE_5', 'Boarding phone'),
     ('CLIENTS', 'PHONE_6', 'Farm phone'),
     ('CLIENTS', 'PHONE_7', 'Pager phone'),
-    ('CLIENTS', 'PHONE_8', 'Old phone'),
+    ('CLIENTS', 'PHONE_8', NULL),
     ('CLIENTS', 'EMAIL', 'Email'),
     ('PATIENTS', 'OWNER_PHONE', 'Owner phone');
 CREATE TABLE Clients (Client_Account_ID TEXT, First_Name TEXT, Last_name TEXT, Deleted INTEGER,

@@ -46,7 +46,8 @@ namespace RalsaVex.CallerIDBox
 
         /// <summary>
         /// Keys are raw message texts already forwarded; each value counts timer ticks since that
-        /// text was first seen. The map is used by both the receive thread and the timer thread.
+        /// text was first seen. The map is used by both the receive thread and the timer thread,
+        /// each under a lock on it.
         /// </summary>
         private Dictionary<string, int> previousReceptions = new Dictionary<string, int>();
 
@@ -123,10 +124,11 @@ namespace RalsaVex.CallerIDBox
             try
             {
                 // Binds the port on all local addresses; ListeningAddress only seeds the endpoint
-                // passed to Receive, which overwrites it with each sender's address.
+                // passed to Receive, which overwrites it with each sender's address. It is parsed
+                // before the port is bound, so an address that is no IP ends the listener at once.
+                IPEndPoint InComingEndPoint = new IPEndPoint(IPAddress.Parse(ListeningAddress), Convert.ToInt32(ListeningPort));
                 Listener = new UdpClient(Convert.ToInt32(ListeningPort));
                 bool done = false;
-                IPEndPoint InComingEndPoint = new IPEndPoint(IPAddress.Parse(ListeningAddress), Convert.ToInt32(ListeningPort));
                 // Ages previousReceptions once a second on a timer thread.
                 var timerPreviousReceptionHandliing = new System.Timers.Timer();
                 timerPreviousReceptionHandliing.Enabled = true;
@@ -150,10 +152,12 @@ namespace RalsaVex.CallerIDBox
                         if (receivebyte.Length > 4)
                         {
 
-                            // A repeat of known text is never forwarded, whichever branch it takes
-                            // here. The timer removes an entry after its count passes 4, so a
+                            // The timer thread changes the map too, so this check and add run under
+                            // its lock. A repeat of known text is never forwarded, whichever branch it
+                            // takes here. The timer removes an entry after its count passes 4, so a
                             // repeat is suppressed for about five to six seconds after the first
                             // copy.
+                            lock (previousReceptions)
                             if (previousReceptions.ContainsKey(ReceivedMessage))
                             {
                                 if (previousReceptions[ReceivedMessage] >= 60)
@@ -212,9 +216,9 @@ namespace RalsaVex.CallerIDBox
 
             catch (Exception e)
             {
-                // On a failure outside the loop, such as binding the port or parsing the address,
-                // the socket is closed and the method calls itself to start over. If the UdpClient
-                // constructor itself threw, Listener is still null and no retry happens.
+                // On a failure outside the loop after the port is bound, the socket is closed and
+                // the method calls itself to start over. If parsing the address or the UdpClient
+                // constructor threw, Listener is still null and no retry happens.
                 WriteLog(e.Message);
                 if (Listener != null)
                 {
@@ -260,6 +264,7 @@ namespace RalsaVex.CallerIDBox
         /// </summary>
         private void timerPreviousReceptionHandliing_Tick(Object sender, EventArgs e)
         {
+            lock (previousReceptions)
             try
             {
                 if (previousReceptions.Count < 1) return;
