@@ -345,13 +345,13 @@ public class frmServiceConfigurator : Form
             {
                 File.Create(ConfigurationFileName).Close();
             }
+            File.WriteAllText(ConfigurationFileName, jsonString);
+            MessageBox.Show("Settings saved successfully!", "Garvaria CalriBex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
         catch (Exception ex)
         {
             MessageBox.Show(ex.Message);
         }
-        File.WriteAllText(ConfigurationFileName, jsonString);
-        MessageBox.Show("Settings saved successfully!", "Garvaria CalriBex", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
     }
 
     private void btnCancel_Click(object sender, EventArgs e)

@@ -100,6 +100,10 @@ namespace quaneTia.Tests
                 configurator.Pick("comboPhoneSystems", "CallerIDBox");
                 configurator.Type("txtPhone1", "0.0.0.0");
                 configurator.Type("txtPhone2", "3520");
+                // A settings file that cannot be written is reported, and the window stays open.
+                Directory.CreateDirectory(Configurator.SettingsFile);
+                Assert.StartsWith("Access to the path", configurator.Click("btnSave"));
+                Directory.Delete(Configurator.SettingsFile);
                 Assert.Equal("Settings saved successfully!", configurator.Click("btnSave"));
             }
             var saved = JObject.Parse(File.ReadAllText(Configurator.SettingsFile));
