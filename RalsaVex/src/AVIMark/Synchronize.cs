@@ -61,7 +61,7 @@ namespace AVIMark
 
                 using FileStream fs = new FileStream(Path.Combine(path, "CLIENT.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 using FileStream ps = new FileStream(Path.Combine(path, "PHRASE.V2$"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                var size = Marshal.SizeOf(typeof(AVIMark.Layouts.ClientV2));
+                var size = Marshal.SizeOf(typeof(ClientV2));
                 var buffer = new byte[500];
                 while (fs.Position < fs.Length)
                 {

@@ -101,15 +101,12 @@ namespace Cornerstone
                     WriteLog("No records found.");
                     return new List<PhoneClient>();
                 }
-                var workingTable = dataTable;
-
-                var Ids = workingTable.AsEnumerable().Select(s => s["ClientID"] as string).Distinct().ToList();
+                var Ids = dataTable.AsEnumerable().Select(s => s["ClientID"] as string).Distinct().ToList();
                 //Syncronizing client data using multiple threads
-                var completed = 0;
                 Parallel.ForEach(Ids, id =>
                 {
                     var client = new PhoneClient() { ClientId = id };
-                    var filteredTable = workingTable.AsEnumerable().Where(row => id.Equals(row["ClientID"]));
+                    var filteredTable = dataTable.AsEnumerable().Where(row => id.Equals(row["ClientID"]));
                     var drCornerstone = filteredTable.FirstOrDefault();
                     if (drCornerstone != null)
                     {
@@ -123,7 +120,6 @@ namespace Cornerstone
                     lock (clients)
                     {
                         clients.Add(client);
-                        completed++;
                     }
                 });
                 return clients;

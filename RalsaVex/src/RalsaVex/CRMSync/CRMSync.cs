@@ -45,14 +45,11 @@ namespace RalsaVex.CRMSync
             {
                 ServicePointManager.DefaultConnectionLimit = 100;
                 string crm = "";
-                string proxyServerIPAddress = "";
-                var environment = System.Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
-                var config = _configuration;
 
 
-                var crmConfig = config.GetSection("CRMSettings");
+                var crmConfig = _configuration.GetSection("CRMSettings");
 
-                var connSecretSection = config.GetSection("ConnectionSecret");
+                var connSecretSection = _configuration.GetSection("ConnectionSecret");
                 var connectionSecret = connSecretSection["Key"];
 
                 if (!string.IsNullOrEmpty(connectionSecret))
@@ -79,7 +76,7 @@ namespace RalsaVex.CRMSync
 
 
                 var client = _syncClientFactory.Create(crm, _logger);
-                client.SetupConfiguration(config.GetSection("CRMSettings"));
+                client.SetupConfiguration(_configuration.GetSection("CRMSettings"));
                 // Subscribing before RunSync lets records raised during the sync be sent as they
                 // arrive; each pass creates and subscribes to a new client.
                 client.ClientUpdate += Instance_ClientUpdate;

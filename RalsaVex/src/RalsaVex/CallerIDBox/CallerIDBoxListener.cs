@@ -241,8 +241,7 @@ namespace RalsaVex.CallerIDBox
         {
             try
             {
-                var UDPStr = ReceivedMessage;
-                CallRecord incomingCall = new CallRecord(UDPStr, this._logger);
+                CallRecord incomingCall = new CallRecord(ReceivedMessage, this._logger);
 
                 WriteLog("invoking call recieved");
                 _mqttClient.SendCallInfo(null, DateTime.UtcNow, incomingCall.Name, incomingCall.PhoneNumber, false, incomingCall.Line.ToString(), this._clientID);

@@ -30,11 +30,9 @@ namespace RalsaVex.Helper
             }
             catch (Exception e)
             {
-                if  (logger != null) { 
-                    if (logger != null)
-                    {
-                        logger.LogError(e, "Failed to decode ConnectionSecret. The provided key is not valid Base64 or JSON.");
-                    }
+                if (logger != null)
+                {
+                    logger.LogError(e, "Failed to decode ConnectionSecret. The provided key is not valid Base64 or JSON.");
                 }
                 return null;
 

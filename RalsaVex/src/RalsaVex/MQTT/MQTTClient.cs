@@ -218,7 +218,6 @@ namespace RalsaVex.MQTT
         {
             var topic = arg.ApplicationMessage.Topic;
             var queueSyncTopic = $"/{this.ClientId}/{this.mqttLocation}/service/queuesync";
-            var configUpdateTopic = $"/{this.ClientId}/{this.mqttLocation}/service/updatetopic";
             if (topic == queueSyncTopic)
             {
                 Worker.commandsQueue.Enqueue(new QueueCommands { commandType = QueueCommandType.Sync });
