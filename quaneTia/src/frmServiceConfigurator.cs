@@ -94,8 +94,7 @@ public class frmServiceConfigurator : Form
     {
         if (Enum.TryParse((sender as ComboBox)?.SelectedItem.ToString(), true, out CRM enumResult))
         {
-            CRM crm = (CRM)enumResult;
-            switch (crm)
+            switch (enumResult)
             {
                 case CRM.None:
                     HideAllCRM();
@@ -114,7 +113,7 @@ public class frmServiceConfigurator : Form
                     break;
             }
 
-            currentCrm = (CRM)enumResult;
+            currentCrm = enumResult;
         }
     }
 
@@ -151,10 +150,10 @@ public class frmServiceConfigurator : Form
         lblCRM2.SetLabel(isVisible: true, "Impromed Database");
         lblCRM3.SetLabel(isVisible: true, "Username");
         lblCRM4.SetLabel(isVisible: true, "Password");
-        txtCRM1.Visible = (true);
-        txtCRM2.Visible = (true);
-        txtCRM3.Visible = (true);
-        txtCRM4.Visible = (true);
+        txtCRM1.Visible = true;
+        txtCRM2.Visible = true;
+        txtCRM3.Visible = true;
+        txtCRM4.Visible = true;
         txtCRM4.UseSystemPasswordChar = true;
         txtCRM1.Width = 325;
     }
@@ -162,12 +161,12 @@ public class frmServiceConfigurator : Form
     private void ShowCornerstone()
     {
         lblCRM1.SetLabel(isVisible: true, "Cornerstone Server");
-        txtCRM1.Visible = (true);
+        txtCRM1.Visible = true;
         txtCRM1.Width = 325;
         lblCRM2.SetLabel(isVisible: true, "Username");
-        txtCRM2.Visible = (true);
+        txtCRM2.Visible = true;
         lblCRM3.SetLabel(isVisible: true, "Password");
-        txtCRM3.Visible = (true);
+        txtCRM3.Visible = true;
         txtCRM3.UseSystemPasswordChar = true;
     }
 
@@ -175,8 +174,7 @@ public class frmServiceConfigurator : Form
     {
         if (Enum.TryParse((sender as ComboBox)?.SelectedItem.ToString(), true, out PhoneSystem enumResult))
         {
-            PhoneSystem phoneSystem = (PhoneSystem)enumResult;
-            switch (phoneSystem)
+            switch (enumResult)
             {
                 case PhoneSystem.None:
                     HideAllPhoneSystem();
@@ -187,7 +185,7 @@ public class frmServiceConfigurator : Form
                     break;
             }
 
-            currentPhone = (PhoneSystem)enumResult;
+            currentPhone = enumResult;
         }
     }
 
@@ -195,20 +193,20 @@ public class frmServiceConfigurator : Form
     {
         textBoxesPhone.ForEach(delegate(TextBox box)
         {
-            box.Visible = (false);
+            box.Visible = false;
         });
         labelsPhone.ForEach(delegate(Label label)
         {
-            label.Visible = (false);
+            label.Visible = false;
         });
     }
 
     private void ShowCallerIdBox()
     {
         lblPhone1.SetLabel(isVisible: true, "Listening IP");
-        txtPhone1.Visible = (true);
+        txtPhone1.Visible = true;
         lblPhone2.SetLabel(isVisible: true, "Listening Port");
-        txtPhone2.Visible = (true);
+        txtPhone2.Visible = true;
     }
 
     private void btnSave_Click(object sender, EventArgs e)
@@ -307,7 +305,7 @@ public class frmServiceConfigurator : Form
                 }
             case CRM.Cornerstone:
                 {
-                    settings.CRMSettings.Cornerstone = new global::frmServiceConfigurator.Settings.Cornerstone()
+                    settings.CRMSettings.Cornerstone = new Cornerstone()
                     {
                         Server = txtCRM1.Text,
                         UID = txtCRM2.Text,
@@ -317,7 +315,7 @@ public class frmServiceConfigurator : Form
                 }
             case CRM.Impromed:
                 {
-                    settings.CRMSettings.Impromed = new global::frmServiceConfigurator.Settings.Impromed()
+                    settings.CRMSettings.Impromed = new Impromed()
                     {
                         Server = txtCRM1.Text,
                         Database = txtCRM2.Text,
@@ -369,12 +367,12 @@ public class frmServiceConfigurator : Form
 
             if (textBox.Visible && string.IsNullOrEmpty(textBox.Text) && !avimarkNetworkField)
             {
-                errorProvider1.SetError(sender as TextBox, "This is required");
+                errorProvider1.SetError(textBox, "This is required");
                 e.Cancel = true;
             }
             else
             {
-                errorProvider1.SetError(sender as TextBox, "");
+                errorProvider1.SetError(textBox, "");
             }
         }
         else if (sender is ComboBox)
