@@ -97,9 +97,9 @@ namespace RalsaVex
             }
         }
 
-        private void ProcessCommand(QueueCommands dequeue)
+        private void ProcessCommand(QueueCommands command)
         {
-            switch (dequeue.commandType)
+            switch (command.commandType)
             {
                 case QueueCommandType.Sync:
                     RunSync();
